@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Settings.Client.Caching;
 using Settings.Client.Configuration;
@@ -18,10 +19,11 @@ public static class ServiceCollectionExtensions
     /// <returns>The service collection for fluent configuration.</returns>
     public static IServiceCollection AddValuesSignalRNotifications(this IServiceCollection services)
     {
-        // Only the concrete notifier is registered here; the factory below resolves
-        // IValueChangeNotifier, so that service must be registered elsewhere or host startup
-        // fails.
+        // The cache is the host's IMemoryCache unless the caller registered an ISettingsCache.
+        services.AddMemoryCache();
+        services.TryAddSingleton<ISettingsCache, MemorySettingsCache>();
         services.AddSingleton<SignalRValueChangeNotifier>();
+        services.AddSingleton<IValueChangeNotifier>(sp => sp.GetRequiredService<SignalRValueChangeNotifier>());
         // A factory is used because the hosted service takes the environment as a plain string
         // read from options, which the container cannot supply on its own.
         services.AddHostedService(sp =>

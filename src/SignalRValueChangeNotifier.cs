@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Settings.Client.Configuration;
 using Settings.Client.Notifications;
 
@@ -19,11 +20,11 @@ public sealed class SignalRValueChangeNotifier : IValueChangeNotifier, IAsyncDis
     /// </summary>
     /// <param name="options">The settings client configuration.</param>
     /// <param name="logger">Logger for diagnostic information.</param>
-    public SignalRValueChangeNotifier(SettingsClientOptions options, ILogger<SignalRValueChangeNotifier> logger)
+    public SignalRValueChangeNotifier(IOptions<SettingsClientOptions> options, ILogger<SignalRValueChangeNotifier> logger)
     {
         _logger = logger;
 
-        var hubUrl = options.ServerAddress.TrimEnd('/') + "/hubs/settings";
+        var hubUrl = options.Value.ServerAddress.TrimEnd('/') + "/hubs/settings";
         _hubConnection = new HubConnectionBuilder()
             .WithUrl(hubUrl)
             .WithAutomaticReconnect()
