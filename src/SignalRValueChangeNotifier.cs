@@ -14,6 +14,7 @@ public sealed class SignalRValueChangeNotifier : IValueChangeNotifier, IAsyncDis
 {
     private readonly HubConnection _hubConnection;
     private readonly ILogger<SignalRValueChangeNotifier> _logger;
+    private string _environment = string.Empty;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="SignalRValueChangeNotifier" /> class.
@@ -55,10 +56,12 @@ public sealed class SignalRValueChangeNotifier : IValueChangeNotifier, IAsyncDis
             return Task.CompletedTask;
         };
 
-        _hubConnection.Reconnected += connectionId =>
+        // A reconnected connection has a new ID and is in no group, so the group is joined again.
+        _hubConnection.Reconnected += async connectionId =>
         {
             _logger.LogInformation("SignalR reconnected with connection ID: {ConnectionId}", connectionId);
-            return Task.CompletedTask;
+            await _hubConnection.InvokeAsync("JoinEnvironmentGroup", _environment);
+            _logger.LogInformation("Joined environment group: {Environment}", _environment);
         };
 
         // Automatic reconnect has given up or the connection was stopped when this fires; the
@@ -88,8 +91,7 @@ public sealed class SignalRValueChangeNotifier : IValueChangeNotifier, IAsyncDis
 
             _logger.LogInformation("SignalR connection started");
 
-            // The group is joined only here, after StartAsync; a reconnect gets a new connection
-            // ID and nothing in this class joins the group again.
+            _environment = environment;
             await _hubConnection.InvokeAsync("JoinEnvironmentGroup", environment, cancellationToken);
             _logger.LogInformation("Joined environment group: {Environment}", environment);
         }

@@ -48,6 +48,26 @@ public class ValueChangeNotificationTests
         Assert.True(client.Services.GetRequiredService<IMemoryCache>().TryGetValue("Checkout_prod", out _));
     }
 
+    [Fact]
+    public async Task ValueChangedStillEvictsAfterReconnect()
+    {
+        var port = FreePort();
+        var server = await StartServerAsync(port);
+        using var client = await StartClientAsync(port);
+        var cache = client.Services.GetRequiredService<IMemoryCache>();
+
+        await server.DisposeAsync();
+        await using var restarted = await StartServerAsync(port);
+
+        // Sent until the client, once reconnected, is in the group again.
+        for (var i = 0; i < 100 && cache.TryGetValue("Checkout_prod", out _); i++)
+        {
+            await SendValueChangedAsync(restarted, "prod");
+            await Task.Delay(200);
+        }
+        Assert.False(cache.TryGetValue("Checkout_prod", out _));
+    }
+
     private static int FreePort()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
