@@ -64,12 +64,27 @@ public sealed class SignalRValueChangeNotifier : IValueChangeNotifier, IAsyncDis
             _logger.LogInformation("Joined environment group: {Environment}", _environment);
         };
 
-        // Automatic reconnect has given up or the connection was stopped when this fires; the
-        // delay only holds the handler and does not restart the connection.
+        // This fires with an error when automatic reconnect has given up; the connection is then
+        // started again every 5 seconds until it is back. A stop fires it without an error.
         _hubConnection.Closed += async error =>
         {
             _logger.LogError(error, "SignalR connection closed");
-            await Task.Delay(5000);
+            while (error is not null && _hubConnection.State == HubConnectionState.Disconnected)
+            {
+                await Task.Delay(5000);
+                try
+                {
+                    await StartAsync(_environment);
+                }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
+                catch (Exception)
+                {
+                    // StartAsync has logged the failure; it is tried again after the delay.
+                }
+            }
         };
     }
 

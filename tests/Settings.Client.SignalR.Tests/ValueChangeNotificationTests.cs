@@ -48,8 +48,12 @@ public class ValueChangeNotificationTests
         Assert.True(client.Services.GetRequiredService<IMemoryCache>().TryGetValue("Checkout_prod", out _));
     }
 
-    [Fact]
-    public async Task ValueChangedStillEvictsAfterReconnect()
+    // A short outage ends in an automatic reconnect; after 45 seconds automatic reconnect has
+    // given up and the connection is closed.
+    [Theory]
+    [InlineData(0)]
+    [InlineData(45)]
+    public async Task ValueChangedStillEvictsAfterReconnect(int outageSeconds)
     {
         var port = FreePort();
         var server = await StartServerAsync(port);
@@ -57,6 +61,7 @@ public class ValueChangeNotificationTests
         var cache = client.Services.GetRequiredService<IMemoryCache>();
 
         await server.DisposeAsync();
+        await Task.Delay(TimeSpan.FromSeconds(outageSeconds));
         await using var restarted = await StartServerAsync(port);
 
         // Sent until the client, once reconnected, is in the group again.
